@@ -53,7 +53,10 @@ namespace WebPrintTool.Tests
 
         private static string LogFile
         {
-            get { return AppDomain.CurrentDomain.BaseDirectory + "Log/log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt"; }
+            get
+            {
+                return AppDomain.CurrentDomain.BaseDirectory + "Log/log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
+            }
         }
 
         public long Mark()

@@ -19,7 +19,10 @@ namespace WebPrintTool.Tests
 
         private static string SetFile
         {
-            get { return AppDomain.CurrentDomain.BaseDirectory + "Set.ini"; }
+            get
+            {
+                return AppDomain.CurrentDomain.BaseDirectory + "Set.ini";
+            }
         }
 
         [Fact]
