@@ -206,7 +206,7 @@ namespace WebPrintTool
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia");
                 foreach(ManagementObject wmi in searcher.Get())
                 {
-                    serialNumber = wmi["SerialNumber"].ToString().Trim();
+                    serialNumber = Convert.ToString(wmi["SerialNumber"]).Trim();
                     if (!string.IsNullOrEmpty(serialNumber))
                     {
                         ClientSet.ClientCode = serialNumber;
@@ -312,9 +312,9 @@ namespace WebPrintTool
         {
             Dictionary<string, string> bill = Helper.StrToDics("{\"PrintId\":\"994\",\"ID\":\"20148\",\"CreateTime\":\"06/26/2021 16:47:11\",\"OrderDate\":\"06/26/2021 00:00:00\",\"BarCode\":\"9008645173\",\"TypeInt\":\"1\",\"CollectMaterials\":\"2\",\"StateInt\":\"1\",\"StationId\":\"15\",\"MerchantName\":\"测试商家\",\"MerchantLinkMan\":null,\"MerchantPhone\":\"130****0000\",\"MerchantPhone2\":\"130****0000\",\"CustomerName\":\"东莞汽修厂(凤岗)\",\"CustomerType\":\"2\",\"Address\":null,\"Contacts\":null,\"ContactNumber\":null,\"ContactNumber2\":null,\"Number\":\"1\",\"Votes\":\"1\",\"Money\":\"155\",\"AgencyFund\":\"3\",\"Freight\":\"18\",\"FreightCollect\":\"1\",\"FreightPayed\":\"False\",\"ProductDetails\":\"配件\",\"Remark\":null,\"PrintID\":\"994\",\"PrinterCode\":null,\"NailingFee\":\"30\",\"StationName\":\"站点名\",\"MerchantCity\":\"东莞\",\"City\":\"广州\",\"PathName\":\"寮步汽配城\",\"ClassName\":\"晚班\",\"Premium\":\"30\",\"TotalFreight\":\"65\",\"MerchantAddress\":\"地址地址\",\"ProductDetails\":\"配件\",\"TotalMoney\":\"155\"}");
             string key = Helper.GetTimeStamp().ToString();
-            if (!_logIds.ContainsKey(key))
+            lock (_logIds)
             {
-                lock (_logIds)
+                if (!_logIds.ContainsKey(key))
                 {
                     _logIds.Add(key,new BillCaChe() { BillInfo = bill, HasPrint = false, ReceiveTime = DateTime.Now });
                 }
@@ -388,6 +388,11 @@ namespace WebPrintTool
                     else
                     {
                         TxtLog("轮询未能取得数据："+ ClientSet.ClientCode + "\t"+ retstr, false);
+                        if (retstr == null)
+                        {
+                            errcount++;
+                            ReGetDomarin();
+                        }
                     }
                 }
                 catch (Exception eee)
@@ -610,8 +615,7 @@ namespace WebPrintTool
                                 bool hastemp = CheckPrintTemplate(kv.Value.BillInfo, out gid);
                                 if (!hastemp)
                                 {
-                                    PrintTimer.Enabled = true;
-                                    return;
+                                    continue;
                                 }
                                 kv.Value.HasPrint = true;
                                 //按照标记打印主码
@@ -722,7 +726,7 @@ namespace WebPrintTool
                 {
                     GetTemplate(gid);
                 }
-                return false;
+                return _printTemplate.ContainsKey(gid);
             }
             return true;
         }
@@ -1014,7 +1018,10 @@ namespace WebPrintTool
                             str = AppDomain.CurrentDomain.BaseDirectory + kv.Value.ContentTxt;
                             if (IsInBaseDirectory(str) && File.Exists(str))
                             {
-                                e.Graphics.DrawImage(new Bitmap(str), ClientSet.Offset + kv.Value.Positions[0].X, ClientSet.TopMargin + kv.Value.Positions[0].Y, kv.Value.Positions[1].X, kv.Value.Positions[1].Y);//添加图片
+                                using (Bitmap image = new Bitmap(str))
+                                {
+                                    e.Graphics.DrawImage(image, ClientSet.Offset + kv.Value.Positions[0].X, ClientSet.TopMargin + kv.Value.Positions[0].Y, kv.Value.Positions[1].X, kv.Value.Positions[1].Y);//添加图片
+                                }
                             }
                             else
                             {

@@ -65,14 +65,14 @@ namespace WebPrintTool
                     // Position arrives as nested arrays with unquoted tokens such as
                     // [[10,20,m],[5,5]]; these replacements quote every token so it parses as
                     // string arrays.
-                    this.Position = Position.Replace("[[", "[[\"").Replace("]]", "\"]]");
+                    var position = Position.Replace("[[", "[[\"").Replace("]]", "\"]]");
                     // Quotes the tokens at the start and end of each inner array that is not first
                     // or last.
-                    this.Position = Position.Replace(",[", ",[\"").Replace("],", "\"],");
+                    position = position.Replace(",[", ",[\"").Replace("],", "\"],");
                     // Quotes the remaining comma-separated tokens, then undoes the quote inserted
                     // between two inner arrays so "],[" stays a separator.
-                    this.Position = Position.Replace(",", "\",\"").Replace("]\",\"[", "],[");
-                    var temp = Newtonsoft.Json.JsonConvert.DeserializeObject<List<string[]>>(Position);
+                    position = position.Replace(",", "\",\"").Replace("]\",\"[", "],[");
+                    var temp = Newtonsoft.Json.JsonConvert.DeserializeObject<List<string[]>>(position);
                     if (temp != null && temp.Count > 0)
                     {
                         var pArray = new List<Point>();
@@ -133,6 +133,10 @@ namespace WebPrintTool
                 Positions = new Point[] { new Point(10, 10), new Point(100, 100) };
             }
 
+            if (Styles != null)
+            {
+                Styles.Font.Dispose();
+            }
             // Defaults are set first so a missing or broken Style still yields black text at size
             // 10.
             Styles = new PrintStyles()
@@ -189,6 +193,7 @@ namespace WebPrintTool
                         {
                             size = 10f;
                         }
+                        Styles.Font.Dispose();
                         try
                         {
                             Styles.Font = new Font(name, size, style);

@@ -14,6 +14,9 @@ namespace WebPrintTool.Tests
             var item = new PrintTemplateDetails { Position = "[[10,5,m,c],[10,5,r,b],[10,5],[7,8,M,R]]" };
             item.GetStyles(300, 200);
             Assert.Equal(new[] { new Point(160, 105), new Point(290, 195), new Point(10, 5), new Point(157, 8) }, item.Positions);
+            item.GetStyles(400, 200);
+            Assert.Equal(new Point(210, 105), item.Positions[0]);
+            Assert.Equal("[[10,5,m,c],[10,5,r,b],[10,5],[7,8,M,R]]", item.Position);
 
             var noSize = new PrintTemplateDetails { Position = "[[10,5,m,c]]" };
             noSize.GetStyles();

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -93,6 +94,38 @@ namespace WebPrintTool.Tests
             long mark = fixture.Mark();
             fixture.PostBills(ClientFixture.Bill("6000000001"));
             ClientFixture.AssertPrinted(fixture.WaitForLog(mark, "打印子码 6000000001-02"), "6000000001");
+        }
+
+        [Fact]
+        public void ABillWhoseTemplateIsNotServedDoesNotHoldBackTheNextOne()
+        {
+            fixture.Prepare(new Guid("FFFFFFFF-FFFF-FFFF-FFFF-FFFFFFFFFFFF"));
+            Guid id = Guid.NewGuid();
+            long mark = fixture.Mark();
+            fixture.PostBills(ClientFixture.Bill("8000000001", id.ToString()), ClientFixture.Bill("8000000002"));
+            ClientFixture.AssertPrinted(fixture.WaitForLog(mark, "打印子码 8000000002-02"), "8000000002");
+            Post("Waybill.PrintTemplate", id.ToString(), "{\"" + Guid.NewGuid() + "\":{\"TypeInt\":1,\"StateInt\":0,\"ContentTxt\":\"{BarCode}\",\"Position\":\"[[10,10]]\"}}");
+            ClientFixture.AssertPrinted(fixture.WaitForLog(mark, "打印子码 8000000001-02"), "8000000001");
+        }
+
+        [Fact]
+        public void AServerThatCannotBeReachedIsLeftForTheNext()
+        {
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            int index = PrintClient.domainIndex;
+            try
+            {
+                PrintClient.errcount = 9;
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
+                ClientFixture.WaitUntil(() => PrintClient.domainIndex != index, "a switch to the next server");
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+                PrintClient.domainIndex = 0;
+                PrintClient.errcount = 0;
+                PrintClient.GetDomain();
+            }
         }
 
         [Fact]
