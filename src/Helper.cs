@@ -122,7 +122,7 @@ namespace WebPrintTool
                 encode = encode + 100;
             }
             // Output is start char 203, the data, the check char, then stop char 206.
-            return System.Convert.ToChar(203).ToString() + inputData.ToString() + System.Convert.ToChar(encode).ToString() + System.Convert.ToChar(206).ToString();
+            return System.Convert.ToChar(203).ToString() + inputData + System.Convert.ToChar(encode).ToString() + System.Convert.ToChar(206).ToString();
         }
         /// <summary>
         /// Code128B编码(ASCII字符 32-127 0-9AZaz及!"#$%&amp;'()*+,-./:;&lt;=&gt;?@[]^_`{|}~、DEL键， CODE B)
@@ -154,7 +154,7 @@ namespace WebPrintTool
                 encode = encode + 100;
             }
             // Same layout as code A but with start char 204.
-            return System.Convert.ToChar(204).ToString() + inputData.ToString() + System.Convert.ToChar(encode).ToString() + System.Convert.ToChar(206).ToString();
+            return System.Convert.ToChar(204).ToString() + inputData + System.Convert.ToChar(encode).ToString() + System.Convert.ToChar(206).ToString();
         }
         /// <summary>
         /// Code128C编码(ASCII字符 00-99 (0-9)，CODE C)
