@@ -328,14 +328,14 @@ namespace WebPrintTool
         /// <param name="e"></param>
         private void StateCheck(object sender, ElapsedEventArgs e)
         {
-            DateTime nowtim = DateTime.Now.AddMinutes(-1);
+            DateTime minuteAgo = DateTime.Now.AddMinutes(-1);
             if (StateBool)
             {
-                if (!HttpTimer.Enabled && HttpDateTime < nowtim)
+                if (!HttpTimer.Enabled && HttpDateTime < minuteAgo)
                 {
                     HttpTimer.Enabled = true;
                 }
-                if (!PrintTimer.Enabled && PrintDateTime < nowtim)
+                if (!PrintTimer.Enabled && PrintDateTime < minuteAgo)
                 {
                     PrintTimer.Enabled = true;
                 }
@@ -395,9 +395,9 @@ namespace WebPrintTool
                         }
                     }
                 }
-                catch (Exception eee)
+                catch (Exception ex)
                 {
-                    TxtLog(eee, "轮询取得数据异常");
+                    TxtLog(ex, "轮询取得数据异常");
                     errcount++;
                     ReGetDomarin();
                 }
@@ -644,12 +644,12 @@ namespace WebPrintTool
                                     {
                                         if (i == 100)
                                             break;
-                                        int size = 0;
-                                        if (int.TryParse(_bill["Number"], out size))
+                                        int number = 0;
+                                        if (int.TryParse(_bill["Number"], out number))
                                         {
-                                            for (int size2 = 1; size2 <= size; size2++)
+                                            for (int piece = 1; piece <= number; piece++)
                                             {
-                                                _bill["BarCode"] = orCode + "-" + size2.ToString().PadLeft(2, '0');
+                                                _bill["BarCode"] = orCode + "-" + piece.ToString().PadLeft(2, '0');
                                                 try
                                                 {
                                                     PrintDocument1.DocumentName = _bill["BarCode"];
@@ -670,9 +670,9 @@ namespace WebPrintTool
                     }
                 }
             }
-            catch (Exception eee)
+            catch (Exception ex)
             {
-                TxtLog(eee,"定时打印异常");
+                TxtLog(ex,"定时打印异常");
             }
             PrintDateTime = DateTime.Now;
             PrintTimer.Enabled = true;
@@ -818,7 +818,7 @@ namespace WebPrintTool
             Font fontpic7 = new Font("黑体", 12, FontStyle.Bold);
             Brush bb = new SolidBrush(System.Drawing.Color.Black);
             Brush bb2 = new SolidBrush(System.Drawing.Color.White);
-            Pen pen2 = new Pen(System.Drawing.Color.Black);
+            Pen pen = new Pen(System.Drawing.Color.Black);
             e.Graphics.DrawString(ClientSet.AppName, boldFont, bb, new Point(16 + ClientSet.Offset, 10));
             e.Graphics.DrawString(_bill["StationName"], boldFont, bb, new Point(16 + ClientSet.Offset, 32));
             if (_bill["BarCode"].Length > 10)
@@ -851,16 +851,16 @@ namespace WebPrintTool
             e.Graphics.DrawString("┆", boldFont, bb, new Point(15 + ClientSet.Offset, 109));
             e.Graphics.DrawString("█", boldFont, bb, new Point(15 + ClientSet.Offset, 130));
             e.Graphics.DrawString("寄", fontpic6, bb2, new Point(20 + ClientSet.Offset, 133));
-            Point[] ponits = new Point[] {
+            Point[] points = new Point[] {
                 new Point(45 + ClientSet.Offset,130),
                 new Point(270+ ClientSet.Offset,130)
             };
-            Point[] ponits2 = new Point[] {
+            Point[] points2 = new Point[] {
                 new Point(45 + ClientSet.Offset,148),
                 new Point(270+ ClientSet.Offset,148)
             };
-            e.Graphics.DrawLines(pen2, ponits);
-            e.Graphics.DrawLines(pen2, ponits2);
+            e.Graphics.DrawLines(pen, points);
+            e.Graphics.DrawLines(pen, points2);
             e.Graphics.DrawString(Replace(10, _bill["CustomerName"]), boldFont, bb, new Point(36 + ClientSet.Offset, 75));    
             if(_bill.ContainsKey("Contacts"))
                 e.Graphics.DrawString(_bill["Contacts"] + "：" + ((_bill.ContainsKey("ContactNumber2") && !string.IsNullOrEmpty(_bill["ContactNumber2"])) ? _bill["ContactNumber2"] : (_bill.ContainsKey("ContactNumber") ? _bill["ContactNumber"] : "")), fontpic5, bb, new Point(36 + ClientSet.Offset, 96));
@@ -887,17 +887,17 @@ namespace WebPrintTool
             Brush bb = new SolidBrush(System.Drawing.Color.Black);
             Brush bb2 = new SolidBrush(System.Drawing.Color.White);
 
-            Pen pen2 = new Pen(System.Drawing.Color.Black);
-            Point[] ponits = new Point[] {
+            Pen pen = new Pen(System.Drawing.Color.Black);
+            Point[] points = new Point[] {
                 new Point(10 + ClientSet.Offset,35),
                 new Point(290 + ClientSet.Offset,35)
             };
-            e.Graphics.DrawLines(pen2, ponits);
-            Point[] ponits2 = new Point[] {
+            e.Graphics.DrawLines(pen, points);
+            Point[] points2 = new Point[] {
                 new Point(10,148),
                 new Point(290,148)
             };
-            e.Graphics.DrawLines(pen2, ponits2);
+            e.Graphics.DrawLines(pen, points2);
             #endregion
 
             // ************************************写打印对象***************************
@@ -951,10 +951,10 @@ namespace WebPrintTool
             #endregion
 
             string str = string.Empty;
-            Guid gguid;
+            Guid gid;
 
             #region 在线取打印模板
-            bool hastemp = CheckPrintTemplate(_bill, out gguid);
+            bool hastemp = CheckPrintTemplate(_bill, out gid);
             if (!hastemp)
             {
                 return;
@@ -963,7 +963,7 @@ namespace WebPrintTool
 
 
             #region 按照配置模板输出
-            foreach (KeyValuePair<Guid, PrintTemplateDetails> kv in _printTemplate[gguid])
+            foreach (KeyValuePair<Guid, PrintTemplateDetails> kv in _printTemplate[gid])
             {
                 //调用指定类型打印打印
                 if (kv.Value.StateInt == 0 || kv.Value.StateInt == select)
@@ -1006,12 +1006,12 @@ namespace WebPrintTool
                         //直线
                         case 2:
                             pen.Color = kv.Value.Styles.Color;
-                            List<Point> ponits = new List<Point>();
+                            List<Point> points = new List<Point>();
                             foreach (Point p in kv.Value.Positions)
                             {
-                                ponits.Add(new Point(p.X + ClientSet.Offset, p.Y + ClientSet.TopMargin));
+                                points.Add(new Point(p.X + ClientSet.Offset, p.Y + ClientSet.TopMargin));
                             }
-                            e.Graphics.DrawLines(pen, ponits.ToArray());
+                            e.Graphics.DrawLines(pen, points.ToArray());
                             break;
                         //图形
                         case 3:
