@@ -812,10 +812,8 @@ namespace WebPrintTool
             Font fontpic = new Font("黑体", 30, FontStyle.Regular);
             Font fontpic2 = new Font("黑体", 18, FontStyle.Regular);
             Font fontpic3 = new Font("黑体", 12, FontStyle.Regular);
-            Font fontpic4 = new Font("黑体", 12, FontStyle.Bold);
             Font fontpic5 = new Font("黑体", 10, FontStyle.Regular);
             Font fontpic6 = new Font("黑体", 9, FontStyle.Regular);
-            Font fontpic7 = new Font("黑体", 12, FontStyle.Bold);
             Brush bb = new SolidBrush(System.Drawing.Color.Black);
             Brush bb2 = new SolidBrush(System.Drawing.Color.White);
             Pen pen = new Pen(System.Drawing.Color.Black);
